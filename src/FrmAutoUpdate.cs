@@ -348,7 +348,7 @@ namespace UpdateApp
             //获取需要下载的文件列表
             CheckDownFile(vRootNode.SelectSingleNode("UpdateFileList"));
             Lbl_Version2.Text = Lbl_Version2.Text + Version2;
-            Btn_Update.Enabled = string.Compare(Version2, Version1) > 0;
+            Btn_Update.Enabled = new Version(Version2) > new Version(Version1);
 
             //延迟显示
             Opacity = 1;

@@ -39,9 +39,9 @@ namespace UpdateApp.Tests
                 "<AutoUpdater><TestApp Version=\"" + pVersion + "\"><UpdateFileList>" + pFiles + "</UpdateFileList></TestApp></AutoUpdater>");
         }
 
-        private FrmAutoUpdate Open()
+        private FrmAutoUpdate Open(string pVersion = "1.0.0.0")
         {
-            FrmAutoUpdate vForm = new FrmAutoUpdate(new[] { appFile + "|TestApp|1.0.0.0|" + server.Url });
+            FrmAutoUpdate vForm = new FrmAutoUpdate(new[] { appFile + "|TestApp|" + pVersion + "|" + server.Url });
             vForm.Show();
             return vForm;
         }
@@ -63,9 +63,9 @@ namespace UpdateApp.Tests
         public void UpdateCheckShowsNewerVersionAndTheFilesToDownload()
         {
             File.WriteAllText(Path.Combine(appDir, "updtest_keep.txt"), "mine");
-            ServeList("1.0.1.0", "<File FileName=\"updtest_a.txt\" Replace=\"true\"/><File FileName=\"updtest_keep.txt\" Replace=\"false\"/>");
-            FrmAutoUpdate vForm = Open();
-            Assert.Equal("1.0.1.0", vForm.Version2);
+            ServeList("1.0.10.0", "<File FileName=\"updtest_a.txt\" Replace=\"true\"/><File FileName=\"updtest_keep.txt\" Replace=\"false\"/>");
+            FrmAutoUpdate vForm = Open("1.0.9.0");
+            Assert.Equal("1.0.10.0", vForm.Version2);
             Assert.Equal(new[] { "updtest_a.txt" }, vForm.DownFileList);
             Assert.True(UpdateButton(vForm).Enabled);
             vForm.Close();
