@@ -195,6 +195,7 @@ namespace UpdateApp
             bool vResults = false;
             Stream vFileStream = null;
             Stream vStream = null;
+            HttpWebResponse vHttpWebResponse = null;
             string vFileName = "";
             string vLocalFileName = "";
             try
@@ -211,10 +212,10 @@ namespace UpdateApp
                     File.Delete(vLocalFileName);
 
                 HttpWebRequest vHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(ServerUrl + pFileName);
-                HttpWebResponse vHttpWebResponse = (HttpWebResponse)vHttpWebRequest.GetResponse();
+                vHttpWebResponse = (HttpWebResponse)vHttpWebRequest.GetResponse();
 
                 int vFileLength = (int)(vHttpWebResponse.ContentLength);//文件长度
-                Pro_Bar.Maximum = vFileLength;
+                Pro_Bar.Maximum = Math.Max(vFileLength, 0);
 
                 vStream = vHttpWebResponse.GetResponseStream();
                 vFileStream = new FileStream(vLocalFileName, FileMode.Create);
@@ -229,7 +230,7 @@ namespace UpdateApp
                     vReadLength = vI + vReadLength;
                     vFileStream.Write(Buffers, 0, vI);
 
-                    Pro_Bar.Value = vReadLength;
+                    Pro_Bar.Value = Math.Min(vReadLength, Pro_Bar.Maximum);
                     vI = vStream.Read(Buffers, 0, Buffers.Length);
 
                     Application.DoEvents();
@@ -237,6 +238,7 @@ namespace UpdateApp
 
                 vFileStream.Close();
                 vStream.Close();
+                vHttpWebResponse.Close();
 
                // 文件复制到指定目录
                 string strdir = Path.GetDirectoryName(vFileName);
@@ -252,6 +254,7 @@ namespace UpdateApp
             {
                 if (vFileStream != null) vFileStream.Close();
                 if (vStream != null) vStream.Close();
+                if (vHttpWebResponse != null) vHttpWebResponse.Close();
                 try
                 {
                     if (File.Exists(vLocalFileName)) File.Delete(vLocalFileName);//删除临时文件 
