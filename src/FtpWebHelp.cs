@@ -12,6 +12,9 @@ namespace UpdateApp
     {
        
        public static void Download(string userId, string pwd, string ftpPath, string fileName,string filePath="") {
+            FileStream outputStream = null;
+            FtpWebResponse response = null;
+            Stream ftpStream = null;
             try
             {
                 // 读取FTP文件
@@ -20,15 +23,15 @@ namespace UpdateApp
                     //获取该程序当前路径
                     filePath = getDllPath();
                 }
-                FileStream outputStream = new FileStream(filePath + "\\" + fileName, FileMode.Create);
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(new Uri(ftpPath + fileName));
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
                 request.UseBinary = true;
                 request.Credentials = new NetworkCredential(userId, pwd);
                 request.UsePassive = false;
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                response = (FtpWebResponse)request.GetResponse();
 
-                Stream ftpStream = response.GetResponseStream();
+                ftpStream = response.GetResponseStream();
+                outputStream = new FileStream(filePath + "\\" + fileName, FileMode.Create);
 
                 int bufferSize = 2048;
                 int readCount;
@@ -47,7 +50,9 @@ namespace UpdateApp
             }
             catch (Exception ex)
             {
-
+                if (outputStream != null) outputStream.Close();
+                if (ftpStream != null) ftpStream.Close();
+                if (response != null) response.Close();
                 throw ex;
 
             }

@@ -41,7 +41,7 @@ namespace UpdateApp.Tests
         }
 
         [Fact]
-        public void FtpDownloadWritesTheFileAndAWrongPasswordThrows()
+        public void FtpDownloadWritesTheFileAndAWrongPasswordThrowsAndKeepsIt()
         {
             string vRoot = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             string vOut = Path.Combine(vRoot, "out");
@@ -59,6 +59,7 @@ namespace UpdateApp.Tests
                 FtpWebHelp.Download("user", "pass", vFtpPath, "data.bin", vOut);
                 Assert.Equal(vBytes, File.ReadAllBytes(Path.Combine(vOut, "data.bin")));
                 Assert.Throws<WebException>(() => FtpWebHelp.Download("user", "wrong", vFtpPath, "data.bin", vOut));
+                Assert.Equal(vBytes, File.ReadAllBytes(Path.Combine(vOut, "data.bin")));
             }
             finally
             {
