@@ -27,7 +27,7 @@ namespace UpdateApp
         public static string GetRegexString(string pattern, string source)
         {
             Regex regex = new Regex(pattern);
-            return regex.Matches(source)[0].Groups[1].Value;
+            return regex.Match(source).Groups[1].Value;
         }
         public static string[] GetRegexStrings(string pattern, string source)
         {
@@ -75,9 +75,11 @@ namespace UpdateApp
                 }
 
                 Encoding encodingCode = Encoding.GetEncoding("UTF-8");
-                HttpWebResponse httpWebResponse = (HttpWebResponse)hwr.GetResponse();
-                responsetext = new StreamReader(httpWebResponse.GetResponseStream(), encodingCode).ReadToEnd();
-                return httpWebResponse.StatusCode;
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)hwr.GetResponse())
+                {
+                    responsetext = new StreamReader(httpWebResponse.GetResponseStream(), encodingCode).ReadToEnd();
+                    return httpWebResponse.StatusCode;
+                }
             }
             catch (Exception)
             {
