@@ -303,8 +303,8 @@ namespace UpdateApp
             bool vResults = false;
             try
             {               
-                string responeURI = pUrl;string strContent = "";
-                HttpHelper.GetResponse(ref strContent, pUrl, "GET", string.Empty, responeURI);
+                string strContent = "";
+                HttpHelper.GetResponse(ref strContent, pUrl, "GET", string.Empty, pUrl);
                 pXmlDoc = new XmlDocument();
                 pXmlDoc.LoadXml(strContent);
                 vResults = true;
