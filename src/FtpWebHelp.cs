@@ -63,7 +63,7 @@ namespace UpdateApp
         /// </summary>
         /// <returns></returns>
         public static string getDllPath(){
-           return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location.ToString());
+           return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
     }
     
