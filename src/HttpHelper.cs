@@ -33,14 +33,14 @@ namespace UpdateApp
         {
             MatchCollection matches = new Regex(pattern).Matches(source);
 
-            string[] sysInfo = new string[matches.Count];
+            string[] values = new string[matches.Count];
 
             for (int i = 0; i < matches.Count; i++)
             {
-                sysInfo[i] = matches[i].Groups[1].Value;
+                values[i] = matches[i].Groups[1].Value;
             }
 
-            return sysInfo;
+            return values;
 
         }
 
@@ -64,13 +64,13 @@ namespace UpdateApp
                 {
 
                     ASCIIEncoding encoding = new ASCIIEncoding();
-                    byte[] bytes1 = encoding.GetBytes(data);
-                    hwr.ContentLength = bytes1.Length;
+                    byte[] bytes = encoding.GetBytes(data);
+                    hwr.ContentLength = bytes.Length;
                     hwr.ContentType = "application/x-www-form-urlencoded";
 
                     Stream requestStream = hwr.GetRequestStream();
 
-                    requestStream.Write(bytes1, 0, bytes1.Length);
+                    requestStream.Write(bytes, 0, bytes.Length);
                     requestStream.Close();
                 }
 
