@@ -221,17 +221,17 @@ namespace UpdateApp
                 vFileStream = new FileStream(vLocalFileName, FileMode.Create);
 
                 int vReadLength = 0;
-                int vI = 0;
+                int vReadCount = 0;
                 byte[] Buffers = new byte[2048];
 
-                vI = vStream.Read(Buffers, 0, Buffers.Length);
-                while (vI > 0)
+                vReadCount = vStream.Read(Buffers, 0, Buffers.Length);
+                while (vReadCount > 0)
                 {
-                    vReadLength = vI + vReadLength;
-                    vFileStream.Write(Buffers, 0, vI);
+                    vReadLength = vReadCount + vReadLength;
+                    vFileStream.Write(Buffers, 0, vReadCount);
 
                     Pro_Bar.Value = Math.Min(vReadLength, Pro_Bar.Maximum);
-                    vI = vStream.Read(Buffers, 0, Buffers.Length);
+                    vReadCount = vStream.Read(Buffers, 0, Buffers.Length);
 
                     Application.DoEvents();
                 }
